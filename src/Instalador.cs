@@ -204,7 +204,9 @@ internal static class Instalador
         /// </summary>
         static void Acceso(string lnk, string destino, string carpeta, string descr)
         {
-            Type t = Type.GetTypeFromProgID("WScript.Shell");
+            // Donde no hay COM (Mono), el sustituto de stubs/WScript hace el acceso.
+            Type t;
+            try { t = Type.GetTypeFromProgID("WScript.Shell"); } catch (NotImplementedException) { t = typeof(WScript.Shell); }
             object shell = Activator.CreateInstance(t);
             object sc = t.InvokeMember("CreateShortcut", BindingFlags.InvokeMethod, null, shell, new object[] { lnk });
             Type s = sc.GetType();

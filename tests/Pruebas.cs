@@ -4,6 +4,9 @@
  * proceso, que corre bajo xvfb-run con su propio HOME de pruebas.
  */
 using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
 using Xunit;
@@ -13,6 +16,46 @@ using Xunit;
 public class Pruebas
 {
     static readonly Type Instalador = Type.GetType("Instalador, Instalador", true);
+
+    // Un HOME vacío con su escritorio, que en Windows siempre existe.
+    static string NuevoHome()
+    {
+        string home = Path.Combine(Path.GetTempPath(), "pruebas_" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(Path.Combine(home, "Desktop"));
+        return home;
+    }
+
+    static string Destino(string home)
+    {
+        return Path.Combine(home, ".local/share/Programs/BRALANOR");
+    }
+
+    // Instalador.exe como lo arranca el usuario; la carpeta de trabajo es el HOME, donde Mono deja
+    // el grupo del menú Inicio.
+    static void Correr(string home, string argumentos)
+    {
+        var pi = new ProcessStartInfo("mono", "\"" + Instalador.Assembly.Location + "\" " + argumentos)
+        { UseShellExecute = false, WorkingDirectory = home };
+        pi.EnvironmentVariables["HOME"] = home;
+        pi.EnvironmentVariables["MONO_IOMAP"] = "all";
+        using (Process p = Process.Start(pi)) Assert.True(p.WaitForExit(60000));
+    }
+
+    // Los BRALANOR.exe en marcha. Mono llama "mono-sgen" a los que abre Process.Start, así que se
+    // buscan por su línea de órdenes.
+    static Process[] Apps()
+    {
+        return Process.GetProcesses().Where(p =>
+        {
+            try { return File.ReadAllText("/proc/" + p.Id + "/cmdline").Contains("/BRALANOR.exe"); }
+            catch { return false; }
+        }).ToArray();
+    }
+
+    static void CerrarApps()
+    {
+        foreach (Process p in Apps()) { p.Kill(); p.WaitForExit(); }
+    }
 
     static Form NuevaVentana()
     {
@@ -34,5 +77,40 @@ public class Pruebas
             Assert.Equal("English", Campo<ComboBox>(v, "cIdi").SelectedItem);
             Assert.Equal("Install", Campo<Button>(v, "bi").Text);
         }
+    }
+
+    [Fact]
+    public void SilenciosoInstalaConAccesosYClave()
+    {
+        string home = NuevoHome();
+        Correr(home, "/silencioso");
+        Assert.True(File.Exists(Path.Combine(Destino(home), "BRALANOR.exe")));
+        Assert.True(File.Exists(Path.Combine(Destino(home), "Desinstalar BRALANOR.exe")));
+        Assert.Contains("BRALANOR.exe", File.ReadAllText(Path.Combine(home, "Desktop/DJ Music JR.lnk")));
+        Assert.Contains("BRALANOR.exe", File.ReadAllText(Path.Combine(home, "DJ Music JR/DJ Music JR.lnk")));
+        Assert.Contains("Desinstalar BRALANOR.exe", File.ReadAllText(Path.Combine(home, "DJ Music JR/Desinstalar DJ Music JR.lnk")));
+        Assert.Contains("/desinstalar", File.ReadAllText(Path.Combine(home,
+            ".mono/registry/CurrentUser/software/microsoft/windows/currentversion/uninstall/bralanor/values.xml")));
+    }
+
+    [Fact]
+    public void ActualizarEnOtraCarpetaRehaceLosAccesosAntiguosYAbreLaApp()
+    {
+        string home = NuevoHome(), otra = Path.Combine(home, "otra");
+        File.WriteAllText(Path.Combine(home, "Desktop/BRALANOR.lnk"), "");
+        Directory.CreateDirectory(Path.Combine(home, "BRALANOR"));
+        try
+        {
+            Correr(home, "/actualizar /destino:\"" + otra + "\"");
+            Assert.True(File.Exists(Path.Combine(otra, "BRALANOR.exe")));
+            Assert.Contains(otra, File.ReadAllText(Path.Combine(home, "Desktop/DJ Music JR.lnk")));
+            Assert.True(File.Exists(Path.Combine(home, "DJ Music JR/Desinstalar DJ Music JR.lnk")));
+            Assert.False(File.Exists(Path.Combine(home, "Desktop/BRALANOR.lnk")));
+            Assert.False(Directory.Exists(Path.Combine(home, "BRALANOR")));
+            // La app abierta tarda un poco en aparecer con su nombre.
+            for (int i = 0; i < 50 && Apps().Length == 0; i++) System.Threading.Thread.Sleep(200);
+            Assert.NotEmpty(Apps());
+        }
+        finally { CerrarApps(); }
     }
 }
