@@ -474,7 +474,7 @@ internal static class Instalador
                         // The JSON body carries the language code and the Spanish texts with line
                         // breaks replaced by spaces, which are the same keys looked up below.
                         string cuerpo = json.Serialize(new { idioma = codigo, textos = TextosEs.Select(x => x.Replace("\r\n", " ")).ToArray() });
-                        var req = (HttpWebRequest)WebRequest.Create("https://translate-service.example/api/traducir_ui");
+                        var req = (HttpWebRequest)WebRequest.Create(System.Configuration.ConfigurationManager.AppSettings["servicioTraduccion"]);
                         req.Method = "POST";
                         req.ContentType = "application/json";
                         // A 20-second limit applies. A timeout, an HTTP error status (GetResponse

@@ -7,6 +7,10 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
 using System.Reflection;
 using System.Windows.Forms;
 using Xunit;
@@ -34,7 +38,7 @@ public class Pruebas
     // el grupo del menú Inicio.
     static void Correr(string home, string argumentos)
     {
-        var pi = new ProcessStartInfo("mono", "\"" + Instalador.Assembly.Location + "\" " + argumentos)
+        var pi = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Instalador.exe") + "\" " + argumentos)
         { UseShellExecute = false, WorkingDirectory = home };
         pi.EnvironmentVariables["HOME"] = home;
         pi.EnvironmentVariables["MONO_IOMAP"] = "all";
@@ -55,6 +59,22 @@ public class Pruebas
     static void CerrarApps()
     {
         foreach (Process p in Apps()) { p.Kill(); p.WaitForExit(); }
+    }
+
+    // El puerto al que lleva la ventana tests/App.config.
+    const int Puerto = 47613;
+
+    static void Elegir(Form v, string idioma)
+    {
+        v.Show();
+        ComboBox c = Campo<ComboBox>(v, "cIdi");
+        c.SelectedIndex = c.Items.IndexOf(idioma);
+    }
+
+    // La respuesta del servicio llega por BeginInvoke: se atienden los mensajes hasta que se cumple.
+    static void Esperar(Func<bool> hecho)
+    {
+        for (int i = 0; i < 100 && !hecho(); i++) { Application.DoEvents(); Thread.Sleep(100); }
     }
 
     static Form NuevaVentana()
@@ -112,5 +132,51 @@ public class Pruebas
             Assert.NotEmpty(Apps());
         }
         finally { CerrarApps(); }
+    }
+
+    [Fact]
+    public void OtroIdiomaMuestraLosTextosDelServicio()
+    {
+        Process traductor = Process.Start(new ProcessStartInfo("mono", "\"" + Path.Combine(
+            AppDomain.CurrentDomain.BaseDirectory, "Traductor.exe") + "\" " + Puerto) { UseShellExecute = false });
+        try
+        {
+            for (int i = 0; i < 50; i++)
+                try { using (new TcpClient("127.0.0.1", Puerto)) break; } catch (SocketException) { Thread.Sleep(200); }
+            using (Form v = NuevaVentana())
+            {
+                Elegir(v, "Français");
+                Esperar(() => Campo<Button>(v, "bi").Text != "Install");
+                Assert.Equal("[fr] Instalar", Campo<Button>(v, "bi").Text);
+                Assert.Equal("[fr] Tu programa de DJ para Windows. Se instala en tu usuario, sin permisos de administrador.", Campo<Label>(v, "s").Text);
+            }
+        }
+        finally { traductor.Kill(); traductor.WaitForExit(); }
+    }
+
+    [Fact]
+    public void UnTextoQueNoLlegaTraducidoSeQuedaEnIngles()
+    {
+        var oyente = new HttpListener();
+        oyente.Prefixes.Add("http://127.0.0.1:" + Puerto + "/");
+        oyente.Start();
+        oyente.BeginGetContext(r =>
+        {
+            HttpListenerResponse respuesta = oyente.EndGetContext(r).Response;
+            byte[] datos = Encoding.UTF8.GetBytes("{\"textos\":{\"Instalar\":\"Installer\"}}");
+            respuesta.OutputStream.Write(datos, 0, datos.Length);
+            respuesta.Close();
+        }, null);
+        try
+        {
+            using (Form v = NuevaVentana())
+            {
+                Elegir(v, "Français");
+                Esperar(() => Campo<Button>(v, "bi").Text != "Install");
+                Assert.Equal("Installer", Campo<Button>(v, "bi").Text);
+                Assert.Equal("Install folder:", Campo<Label>(v, "l").Text);
+            }
+        }
+        finally { oyente.Close(); }
     }
 }
