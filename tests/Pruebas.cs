@@ -5,6 +5,7 @@
  */
 using System;
 using System.Diagnostics;
+using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -34,15 +35,24 @@ public class Pruebas
         return Path.Combine(home, ".local/share/Programs/BRALANOR");
     }
 
-    // Instalador.exe como lo arranca el usuario; la carpeta de trabajo es el HOME, donde Mono deja
-    // el grupo del menú Inicio.
-    static void Correr(string home, string argumentos)
+    // La clave de desinstalación, en los archivos del registro de Mono.
+    const string Clave = ".mono/registry/CurrentUser/software/microsoft/windows/currentversion/uninstall/bralanor";
+
+    // Un programa como lo arranca el usuario, con mono; la carpeta de trabajo y la temporal son el
+    // HOME, donde Mono deja también el grupo del menú Inicio.
+    static Process Lanzar(string home, string exe, string argumentos)
     {
-        var pi = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Instalador.exe") + "\" " + argumentos)
-        { UseShellExecute = false, WorkingDirectory = home };
+        var pi = new ProcessStartInfo("mono", "\"" + exe + "\" " + argumentos) { UseShellExecute = false, WorkingDirectory = home };
         pi.EnvironmentVariables["HOME"] = home;
+        pi.EnvironmentVariables["TMPDIR"] = home;
         pi.EnvironmentVariables["MONO_IOMAP"] = "all";
-        using (Process p = Process.Start(pi)) Assert.True(p.WaitForExit(60000));
+        return Process.Start(pi);
+    }
+
+    static void Correr(string home, string argumentos, string exe = null)
+    {
+        using (Process p = Lanzar(home, exe ?? Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Instalador.exe"), argumentos))
+            Assert.True(p.WaitForExit(60000));
     }
 
     // Los BRALANOR.exe en marcha. Mono llama "mono-sgen" a los que abre Process.Start, así que se
@@ -109,8 +119,7 @@ public class Pruebas
         Assert.Contains("BRALANOR.exe", File.ReadAllText(Path.Combine(home, "Desktop/DJ Music JR.lnk")));
         Assert.Contains("BRALANOR.exe", File.ReadAllText(Path.Combine(home, "DJ Music JR/DJ Music JR.lnk")));
         Assert.Contains("Desinstalar BRALANOR.exe", File.ReadAllText(Path.Combine(home, "DJ Music JR/Desinstalar DJ Music JR.lnk")));
-        Assert.Contains("/desinstalar", File.ReadAllText(Path.Combine(home,
-            ".mono/registry/CurrentUser/software/microsoft/windows/currentversion/uninstall/bralanor/values.xml")));
+        Assert.Contains("/desinstalar", File.ReadAllText(Path.Combine(home, Clave, "values.xml")));
     }
 
     [Fact]
@@ -137,8 +146,7 @@ public class Pruebas
     [Fact]
     public void OtroIdiomaMuestraLosTextosDelServicio()
     {
-        Process traductor = Process.Start(new ProcessStartInfo("mono", "\"" + Path.Combine(
-            AppDomain.CurrentDomain.BaseDirectory, "Traductor.exe") + "\" " + Puerto) { UseShellExecute = false });
+        Process traductor = Lanzar(NuevoHome(), Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Traductor.exe"), Puerto.ToString());
         try
         {
             for (int i = 0; i < 50; i++)
@@ -178,5 +186,109 @@ public class Pruebas
             }
         }
         finally { oyente.Close(); }
+    }
+
+    [Fact]
+    public void LaVentanaInstalaYGuardaElIdiomaElegido()
+    {
+        Directory.CreateDirectory(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory));
+        string idioma = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "BRALANOR", "idioma.txt");
+        try
+        {
+            using (Form v = NuevaVentana())
+            {
+                Elegir(v, "Español");
+                // Sin grupo del menú Inicio, que Mono dejaría en la carpeta de trabajo.
+                Campo<CheckBox>(v, "cIni").Checked = false;
+                Campo<Button>(v, "bi").PerformClick();
+                Assert.Equal("✔ Instalado correctamente.", Campo<Label>(v, "msg").Text);
+                Assert.Equal("Abrir DJ Music JR", Campo<Button>(v, "bi").Text);
+            }
+            Assert.Equal("es", File.ReadAllText(idioma));
+            using (Form v = NuevaVentana()) Assert.Equal("Español", Campo<ComboBox>(v, "cIdi").SelectedItem);
+        }
+        finally { File.Delete(idioma); }
+    }
+
+    [Fact]
+    public void UnaCarpetaQueNoSePuedeEscribirDaElErrorEnRojoYDejaReintentar()
+    {
+        using (Form v = NuevaVentana())
+        {
+            v.Show();
+            Campo<TextBox>(v, "ruta").Text = Path.Combine(Path.GetTempFileName(), "BRALANOR");
+            Campo<Button>(v, "bi").PerformClick();
+            Assert.StartsWith("Could not install: ", Campo<Label>(v, "msg").Text);
+            Assert.Equal(Color.FromArgb(255, 120, 120), Campo<Label>(v, "msg").ForeColor);
+            Assert.True(Campo<Button>(v, "bi").Enabled && Campo<Button>(v, "bn").Enabled);
+        }
+    }
+
+    [Fact]
+    public void InstalarConLaAppAbiertaTermina()
+    {
+        string home = NuevoHome();
+        Correr(home, "/silencioso");
+        string desinstalador = Path.Combine(Destino(home), "Desinstalar BRALANOR.exe");
+        try
+        {
+            using (Lanzar(home, Path.Combine(Destino(home), "BRALANOR.exe"), ""))
+            {
+                // Se deja cargar la app antes de instalar encima.
+                Esperar(() => Apps().Length > 0);
+                Thread.Sleep(2000);
+                File.Delete(desinstalador);
+                Correr(home, "/silencioso");
+                Assert.True(File.Exists(desinstalador));
+            }
+        }
+        finally { CerrarApps(); }
+    }
+
+    [Fact]
+    public void DesinstalarDesdeLaCarpetaLaBorraConUnaCopiaTemporal()
+    {
+        string home = NuevoHome();
+        Correr(home, "/silencioso");
+        File.WriteAllText(Path.Combine(home, "Desktop/BRALANOR.lnk"), "");
+        Directory.CreateDirectory(Path.Combine(home, "BRALANOR"));
+        Directory.CreateDirectory(Path.Combine(home, ".config/BRALANOR"));
+        Correr(home, "/desinstalar /silencioso", Path.Combine(Destino(home), "Desinstalar BRALANOR.exe"));
+        Assert.NotEmpty(Directory.GetFiles(home, "DJMusicJR-desinstalar-*.exe"));
+        Esperar(() => !Directory.Exists(Destino(home)));
+        Assert.False(Directory.Exists(Destino(home)));
+        Assert.Empty(Directory.GetFiles(Path.Combine(home, "Desktop")));
+        Assert.False(Directory.Exists(Path.Combine(home, "DJ Music JR")));
+        Assert.False(Directory.Exists(Path.Combine(home, "BRALANOR")));
+        Assert.False(Directory.Exists(Path.Combine(home, Clave)));
+        Assert.True(Directory.Exists(Path.Combine(home, ".config/BRALANOR")));
+    }
+
+    [Fact]
+    public void DesinstalarDesdeFueraBorraLaCarpetaDirectamente()
+    {
+        string home = NuevoHome();
+        Correr(home, "/silencioso");
+        Correr(home, "/desinstalar /silencioso");
+        Assert.False(Directory.Exists(Destino(home)));
+        Assert.Empty(Directory.GetFiles(home, "DJMusicJR-desinstalar-*.exe"));
+    }
+
+    [Fact]
+    public void BorrarCarpetaSoloBorraLaDeLaApp()
+    {
+        string home = NuevoHome(), corta = "/tmp/" + Guid.NewGuid().ToString("N").Substring(0, 5);
+        string app = Path.Combine(home, "app"), otra = Path.Combine(home, "otra");
+        foreach (string d in new[] { app, otra, corta }) Directory.CreateDirectory(d);
+        File.WriteAllText(Path.Combine(app, "BRALANOR.exe"), "");
+        File.WriteAllText(Path.Combine(corta, "BRALANOR.exe"), "");
+        try
+        {
+            foreach (string d in new[] { app, otra, corta }) Correr(home, "/borrar_carpeta:\"" + d + "\"");
+            Assert.False(Directory.Exists(app));
+            Assert.True(Directory.Exists(otra));
+            Assert.True(Directory.Exists(corta));
+        }
+        finally { Directory.Delete(corta, true); }
     }
 }
