@@ -131,30 +131,33 @@ static class Instalador
 		// 2. Limpiar y extraer.
 		try { string js = Path.Combine(destino, "js"); if (Directory.Exists(js)) Directory.Delete(js, true); } catch { }
 		try { File.Delete(Path.Combine(destino, "firma.json")); } catch { }
-		using (ZipArchive z = ZipFile.OpenRead(tmp))
+		try
 		{
-			int i = 0, n = z.Entries.Count;
-			foreach (ZipArchiveEntry e in z.Entries)
+			using (ZipArchive z = ZipFile.OpenRead(tmp))
 			{
-				string rel = e.FullName.Replace('/', '\\');
-				string ruta = Path.GetFullPath(Path.Combine(destino, rel));
-				// Entries whose resolved path falls outside the install folder are skipped; for
-				// example, an entry named "..\x.dll" resolves one level above the folder and is
-				// never written.
-				if (!ruta.StartsWith(Path.GetFullPath(destino), StringComparison.OrdinalIgnoreCase)) continue;
-				if (e.FullName.EndsWith("/")) Directory.CreateDirectory(ruta);
-				else
+				int i = 0, n = z.Entries.Count;
+				foreach (ZipArchiveEntry e in z.Entries)
 				{
-					Directory.CreateDirectory(Path.GetDirectoryName(ruta));
-					ZipFileExtensions.ExtractToFile(e, ruta, true);
-					// Extraction fills the bar from 30 to 85, and only files advance it. With n =
-					// 10 entries, the fifth file gives 30 + (int)(55.0 * 5 / 10) = 57. Directory
-					// entries still count in n, so the bar can stop below 85.
-					if (progreso != null) progreso(30 + (int)(55.0 * ++i / n));
+					string rel = e.FullName.Replace('/', '\\');
+					string ruta = Path.GetFullPath(Path.Combine(destino, rel));
+					// Entries whose resolved path falls outside the install folder are skipped; for
+					// example, an entry named "..\x.dll" resolves one level above the folder and is
+					// never written.
+					if (!ruta.StartsWith(Path.GetFullPath(destino), StringComparison.OrdinalIgnoreCase)) continue;
+					if (e.FullName.EndsWith("/")) Directory.CreateDirectory(ruta);
+					else
+					{
+						Directory.CreateDirectory(Path.GetDirectoryName(ruta));
+						ZipFileExtensions.ExtractToFile(e, ruta, true);
+						// Extraction fills the bar from 30 to 85, and only files advance it. With n =
+						// 10 entries, the fifth file gives 30 + (int)(55.0 * 5 / 10) = 57. Directory
+						// entries still count in n, so the bar can stop below 85.
+						if (progreso != null) progreso(30 + (int)(55.0 * ++i / n));
+					}
 				}
 			}
 		}
-		File.Delete(tmp);
+		finally { File.Delete(tmp); }
 		// 3. Accesos directos y registro.
 		string exe = Path.Combine(destino, "BRALANOR.exe");
 		string desinstaladorExe = Path.Combine(destino, "Desinstalar BRALANOR.exe");
@@ -211,10 +214,11 @@ static class Instalador
 		// User data is removed only when the user agreed to it in the dialog. Silent uninstall
 		// never removes it.
 		if (quitarDatos) { try { Directory.Delete(Datos, true); } catch { } }
+		// El aviso va antes: con él abierto el proceso seguiría vivo y su exe no dejaría borrar la carpeta.
+		if (!silencioso) MessageBox.Show("BRALANOR se ha quitado.", "BRALANOR");
 		// No se puede borrar la carpeta donde está en ejecución: la borra cmd unos segundos después.
 		string cmd = "/c ping 127.0.0.1 -n 3 >nul & rmdir /s /q \"" + destino.Replace("\"", "") + "\"";
 		Process.Start(new ProcessStartInfo("cmd.exe", cmd) { CreateNoWindow = true, UseShellExecute = false });
-		if (!silencioso) MessageBox.Show("BRALANOR se ha quitado.", "BRALANOR");
 	}
 
 	// ---------- ventana ----------
@@ -359,7 +363,7 @@ static class Instalador
 				Close(); return;
 			}
 			bi.Enabled = false; bn.Enabled = false; pb.Visible = true;
-			msg.Text = T[7];
+			msg.ForeColor = Color.FromArgb(46, 230, 200); msg.Text = T[7];
 			// The window is repainted now, because the install below runs on the UI thread and
 			// blocks it.
 			Update();

@@ -241,28 +241,31 @@ internal static class Instalador
             // quede exactamente como el paquete. Lo del usuario vive en %APPDATA%, no aquí.
             try { string jsAntiguo = Path.Combine(destino, "js"); if (Directory.Exists(jsAntiguo)) Directory.Delete(jsAntiguo, true); } catch {}
             try { File.Delete(Path.Combine(destino, "firma.json")); } catch {}
-            using (ZipArchive paquete = ZipFile.OpenRead(zip))
+            try
             {
-                int n = 0, total = paquete.Entries.Count;
-                foreach (var e in paquete.Entries)
+                using (ZipArchive paquete = ZipFile.OpenRead(zip))
                 {
-                    // Zip entry names use '/'. Converting them and calling GetFullPath resolves
-                    // any "..", so the result can be compared with the destination.
-                    string ruta = Path.GetFullPath(Path.Combine(destino, e.FullName.Replace('/', '\\')));
-                    // Entries whose resolved path falls outside the destination are skipped
-                    // without error.
-                    if (!ruta.StartsWith(Path.GetFullPath(destino), StringComparison.OrdinalIgnoreCase)) continue;
-                    // Directory entries end in '/'. They are created but not counted in n, while
-                    // total counts them, so the bar can stay below 85 until the final 100.
-                    if (e.FullName.EndsWith("/")) { Directory.CreateDirectory(ruta); continue; }
-                    Directory.CreateDirectory(Path.GetDirectoryName(ruta));
-                    // true overwrites files left by a previous install.
-                    e.ExtractToFile(ruta, true);
-                    if (progreso != null) progreso(30 + (int)(55.0 * (++n) / total));
+                    int n = 0, total = paquete.Entries.Count;
+                    foreach (var e in paquete.Entries)
+                    {
+                        // Zip entry names use '/'. Converting them and calling GetFullPath resolves
+                        // any "..", so the result can be compared with the destination.
+                        string ruta = Path.GetFullPath(Path.Combine(destino, e.FullName.Replace('/', '\\')));
+                        // Entries whose resolved path falls outside the destination are skipped
+                        // without error.
+                        if (!ruta.StartsWith(Path.GetFullPath(destino), StringComparison.OrdinalIgnoreCase)) continue;
+                        // Directory entries end in '/'. They are created but not counted in n, while
+                        // total counts them, so the bar can stay below 85 until the final 100.
+                        if (e.FullName.EndsWith("/")) { Directory.CreateDirectory(ruta); continue; }
+                        Directory.CreateDirectory(Path.GetDirectoryName(ruta));
+                        // true overwrites files left by a previous install.
+                        e.ExtractToFile(ruta, true);
+                        if (progreso != null) progreso(30 + (int)(55.0 * (++n) / total));
+                    }
                 }
             }
-            // The temporary zip is deleted once extraction has finished.
-            File.Delete(zip);
+            // The temporary zip is deleted once extraction has finished, and also when it fails.
+            finally { File.Delete(zip); }
 
             // The executable inside the package; this path becomes the shortcut target,
             // DisplayIcon and return value.
@@ -621,7 +624,7 @@ internal static class Instalador
                 // Disabling both buttons blocks a second install or a folder change mid-run.
                 // Update repaints once before the blocking call.
                 bi.Enabled = false; bn.Enabled = false;
-                pb.Visible = true; msg.Text = T[7];
+                pb.Visible = true; msg.ForeColor = Color.FromArgb(46, 230, 200); msg.Text = T[7];
                 Update();
                 // Recordar el idioma elegido.
                 try
