@@ -339,13 +339,13 @@ internal static class Instalador
 
             // User data is only ever deleted after an interactive yes; a silent uninstall never
             // removes it.
-            bool conMusica = false;
+            bool quitarDatos = false;
             if (!silencioso)
             {
                 // Answering no returns before anything has been closed or deleted.
                 if (MessageBox.Show("¿Quitar DJ Music JR de este ordenador?", "DJ Music JR",
                         MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) return;
-                conMusica = MessageBox.Show("¿Borrar también tus datos (carátulas guardadas, asignaciones de la mesa y carpetas)?\r\nTu música NO se toca.",
+                quitarDatos = MessageBox.Show("¿Borrar también tus datos (carátulas guardadas, asignaciones de la mesa y carpetas)?\r\nTu música NO se toca.",
                     "DJ Music JR", MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes;
             }
 
@@ -369,7 +369,7 @@ internal static class Instalador
                 try { Directory.Delete(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs), g), true); } catch {}
             // false stops DeleteSubKeyTree from throwing when the key is already gone.
             try { Registry.CurrentUser.DeleteSubKeyTree(Clave, false); } catch {}
-            if (conMusica)
+            if (quitarDatos)
                 try { Directory.Delete(Datos, true); } catch {}
 
             // El propio desinstalador es un archivo de la carpeta: Windows no deja borrarlo
