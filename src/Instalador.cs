@@ -279,28 +279,28 @@ internal static class Instalador
             string desk = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
             // Programs is the current user's Start menu Programs folder, not the all-users one.
             string startmenu = Environment.GetFolderPath(Environment.SpecialFolder.Programs);
-            string vjAntiguo = Path.Combine(desk, "BRALANOR.lnk");
+            string accesoAntiguo = Path.Combine(desk, "BRALANOR.lnk");
             string grupoAntiguo = Path.Combine(startmenu, "BRALANOR");
             string grupo = Path.Combine(startmenu, "DJ Music JR");
             // Si ya había accesos con los nombres antiguos, se rehacen igual que la instalación
             // inicial los habría hecho, para que al actualizar el nombre también cambie.
-            bool teniaVjEscritorio = File.Exists(vjAntiguo);
-            bool teniaVjInicio = Directory.Exists(grupoAntiguo);
+            bool teniaAccesoAntiguo = File.Exists(accesoAntiguo);
+            bool teniaGrupoAntiguo = Directory.Exists(grupoAntiguo);
             // The new desktop shortcut is written before the old one is deleted, so a failure in
             // Acceso never leaves the user with neither.
-            if (escritorio || teniaVjEscritorio)
+            if (escritorio || teniaAccesoAntiguo)
             {
                 Acceso(Path.Combine(desk, "DJ Music JR.lnk"), exe, destino, "DJ Music JR");
-                try { File.Delete(vjAntiguo); } catch {}
+                try { File.Delete(accesoAntiguo); } catch {}
             }
             // The Start menu group holds two links: one to the app and one to the uninstaller
             // copy.
-            if (inicio || teniaVjInicio)
+            if (inicio || teniaGrupoAntiguo)
             {
                 Directory.CreateDirectory(grupo);
                 Acceso(Path.Combine(grupo, "DJ Music JR.lnk"), exe, destino, "DJ Music JR");
                 Acceso(Path.Combine(grupo, "Desinstalar DJ Music JR.lnk"), desinstalador, destino, "Quitar DJ Music JR");
-                try { if (teniaVjInicio) Directory.Delete(grupoAntiguo, true); } catch {}
+                try { if (teniaGrupoAntiguo) Directory.Delete(grupoAntiguo, true); } catch {}
             }
 
             // CreateSubKey opens the key or creates it, and each install overwrites the values.
