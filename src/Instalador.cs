@@ -42,8 +42,7 @@ internal static class Instalador
         static readonly string DestinoPorDefecto = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), @"Programs\BRALANOR");
         /// <summary>
         /// The user-data folder under %APPDATA%. Uninstall removes it only when the user answers
-        /// yes to the second question. The window builds the same path separately to store
-        /// idioma.txt.
+        /// yes to the second question. The window stores idioma.txt in it.
         /// </summary>
         static readonly string Datos = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "BRALANOR");
 
@@ -557,7 +556,7 @@ internal static class Instalador
                 // se pone en ESE.
                 try
                 {
-                    string datosIdioma = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "BRALANOR", "idioma.txt");
+                    string datosIdioma = Path.Combine(Datos, "idioma.txt");
                     if (File.Exists(datosIdioma))
                     {
                         // Matching is exact and case-sensitive. An unknown saved code leaves the
@@ -629,11 +628,10 @@ internal static class Instalador
                 // Recordar el idioma elegido.
                 try
                 {
-                    string dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "BRALANOR");
-                    Directory.CreateDirectory(dir);
+                    Directory.CreateDirectory(Datos);
                     // The chosen code is saved before installing, so it is kept even when the
                     // install fails. The constructor reads it on the next run.
-                    File.WriteAllText(Path.Combine(dir, "idioma.txt"), idiomaElegido);
+                    File.WriteAllText(Path.Combine(Datos, "idioma.txt"), idiomaElegido);
                 }
                 catch { }
                 try
