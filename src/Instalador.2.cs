@@ -262,7 +262,7 @@ static class Instalador
 					ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
 					var js = new JavaScriptSerializer();
 					// Line breaks become spaces here. The reply is keyed by these same flattened
-					// strings, and line 245 builds the lookup key the same way.
+					// strings, and the lookup key below is built the same way.
 					string datos = js.Serialize(new { idioma = cod, textos = TextosEs.Select(x => x.Replace("\r\n", " ")).ToArray() });
 					var w = (HttpWebRequest)WebRequest.Create("https://traductor-ui.example/api/traducir_ui");
 					w.Method = "POST"; w.ContentType = "application/json"; w.Timeout = 20000;
