@@ -314,7 +314,7 @@ static class Instalador
 			for (int k = 0; k < Idiomas.GetLength(0); k++) { cIdi.Items.Add(Idiomas[k, 1]); if (Idiomas[k, 0] == sis) sel = k; }
 			try
 			{
-				string f = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "BRALANOR", "idioma.txt");
+				string f = Path.Combine(Datos, "idioma.txt");
 				if (File.Exists(f))
 				{
 					string guardado = File.ReadAllText(f).Trim();
@@ -369,10 +369,9 @@ static class Instalador
 			Update();
 			try
 			{
-				string dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "BRALANOR");
 				// The chosen language is saved before installing, so it is reused next time even
 				// if the install fails.
-				Directory.CreateDirectory(dir); File.WriteAllText(Path.Combine(dir, "idioma.txt"), idiomaElegido);
+				Directory.CreateDirectory(Datos); File.WriteAllText(Path.Combine(Datos, "idioma.txt"), idiomaElegido);
 			}
 			catch { }
 			try
